@@ -15,7 +15,11 @@ namespace Example
             {
                 if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
                 Console.WriteLine("> " + line.Trim());
-                host.Run(line.Trim());
+                try { host.Run(line.Trim()); }
+                catch (Exception error) when (error is ArgumentException or FormatException or IndexOutOfRangeException or System.Collections.Generic.KeyNotFoundException)
+                {
+                    Console.WriteLine("error: " + error.Message);
+                }
             }
             return 0;
         }
