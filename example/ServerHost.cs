@@ -51,7 +51,7 @@ namespace Example
                 case "move": clients[Uid(words[1])].Move(Point(words[2], words[3]), Yaw(words, 4)); break;
                 case "leave": Leave(Uid(words[1])); break;
                 case "spawn": Spawn(words[1], words[2], Point(words[3], words[4]), words.Length > 5 ? Uid(words[5]) : 0L); break;
-                case "set": Set(words[1], words[2], Value(words[3], words[4])); break;
+                case "set": Set(words[1], words[2], Value(words[3], words.Length > 4 ? words[4] : "")); break;
                 case "place": Place(words[1], Point(words[2], words[3]), Yaw(words, 4)); break;
                 case "rpc": Rpc(Uid(words[1]), Uid(words[2]), words[3], words[4], words.Skip(5).Select(Argument).ToArray()); break;
                 case "call": Call(words[1], words[2], words.Skip(3).ToArray()); break;
