@@ -1,5 +1,6 @@
 // Starts the stand-in dedicated server with the fork and the add-on, then runs a scenario:
-// dotnet run --project example -- FILE (standard input without FILE).
+// dotnet run --project example -- [--no-fork] FILE (standard input without FILE; --no-fork starts
+// the server without the Dedicated Simulation fork).
 using System;
 using System.IO;
 
@@ -9,8 +10,10 @@ namespace Example
     {
         public static int Main(string[] args)
         {
-            TextReader input = args.Length > 0 ? new StreamReader(args[0]) : Console.In;
-            using ServerHost host = new ServerHost();
+            bool fork = Array.IndexOf(args, "--no-fork") < 0;
+            string file = Array.Find(args, arg => arg != "--no-fork");
+            TextReader input = file != null ? new StreamReader(file) : Console.In;
+            using ServerHost host = new ServerHost(".", fork);
             for (string line = input.ReadLine(); line != null; line = input.ReadLine())
             {
                 if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
