@@ -37,7 +37,8 @@ namespace Example
         }
 
         public long Server => ZDOMan.GetSessionID();
-        public ZDO Object(string name) => ZDOMan.instance.GetZDO(named[name]);
+        /// <summary>A named object, or the character of the player whose uid is given.</summary>
+        public ZDO Object(string name) => ZDOMan.instance.GetZDO(named.TryGetValue(name, out ZDOID id) ? id : clients[Uid(name)].Character);
         public long Owner(string name) => Object(name).GetOwner();
 
         /// <summary>Runs one scenario line; a line the host does not know goes to the server console.</summary>
@@ -98,6 +99,7 @@ namespace Example
                 case long v: zdo.Set(hash, v); break;
                 case float v: zdo.Set(hash, v); break;
                 case bool v: zdo.Set(hash, v); break;
+                case Vector3 v: zdo.Set(hash, v); break;
                 default: zdo.Set(hash, (string)value); break;
             }
         }
@@ -150,6 +152,7 @@ namespace Example
         long Uid(string word) => word == "server" ? Server : long.Parse(word);
         static float Number(string word) => float.Parse(word, CultureInfo.InvariantCulture);
         static Vector3 Point(string x, string z) => new Vector3(Number(x), 0f, Number(z));
+        static Vector3 Vec3(string[] parts) => new Vector3(Number(parts[0]), Number(parts[1]), Number(parts[2]));
         static float? Yaw(string[] words, int index) => words.Length > index ? Number(words[index]) : null;
 
         static object Value(string type, string text) => type switch
@@ -158,6 +161,7 @@ namespace Example
             "long" => long.Parse(text),
             "float" => Number(text),
             "bool" => bool.Parse(text),
+            "vec3" => Vec3(text.Split(',')),
             _ => text
         };
 

@@ -108,6 +108,7 @@ public sealed class PlayerClient
             case long v: copy.Set(key, v); break;
             case float v: copy.Set(key, v); break;
             case bool v: copy.Set(key, v); break;
+            case Vector3 v: copy.Set(key, v); break;
             default: copy.Set(key, (string)value); break;
         }
         Send("ZDOData", ZDOMan.Envelope(copy));
