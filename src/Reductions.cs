@@ -282,8 +282,8 @@ namespace TooManyLagsDedicatedAddon {
       return (group & (Groups.LooseItems | Groups.Fish)) != 0;
     }
     internal static bool LocalOnly(Groups group) {
-      // True only when the object has groups and all of them are LocalMarkers or StaticBuildings.
-      return group != Groups.None && (group & ~(Groups.LocalMarkers | Groups.StaticBuildings)) == 0;
+      // True only when the object has groups and each is LocalMarkers, Seats or Workstations.
+      return group != Groups.None && (group & ~(Groups.LocalMarkers | Groups.Seats | Groups.Workstations)) == 0;
     }
     internal static bool NeedsGrace(Groups group) {
       // False for LocalOnly objects and for objects whose groups are only markers, loose items or
