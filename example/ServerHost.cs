@@ -92,16 +92,8 @@ namespace Example
         {
             ZDO zdo = Object(name);
             int hash = ZDOVars.Key(key);
-            if (clients.TryGetValue(zdo.GetOwner(), out PlayerClient client)) { client.Write(zdo.m_uid, hash, value); return; }
-            switch (value)
-            {
-                case int v: zdo.Set(hash, v); break;
-                case long v: zdo.Set(hash, v); break;
-                case float v: zdo.Set(hash, v); break;
-                case bool v: zdo.Set(hash, v); break;
-                case Vector3 v: zdo.Set(hash, v); break;
-                default: zdo.Set(hash, (string)value); break;
-            }
+            if (clients.TryGetValue(zdo.GetOwner(), out PlayerClient client)) client.Write(zdo.m_uid, hash, value);
+            else PlayerClient.SetValue(zdo, hash, value);
         }
 
         public void Place(string name, Vector3 position, float? yaw = null)

@@ -581,20 +581,23 @@ public class ZRoutedRpc
 
     internal void AddPeer(ZNetPeer peer) => peer.m_rpc.Register<ZPackage>("RoutedRPC", RPC_RoutedRPC);
 
-    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string method, params object[] parameters)
+    public void InvokeRoutedRPC(long targetPeerID, ZDOID targetZDO, string method, params object[] parameters) =>
+        Receive(Message(ZDOMan.GetSessionID() + ++nextMessage, ZDOMan.GetSessionID(), targetPeerID, targetZDO, method, parameters));
+
+    internal static RoutedRPCData Message(long id, long sender, long target, ZDOID zdo, string method, object[] parameters)
     {
-        RoutedRPCData data = new RoutedRPCData
-        {
-            m_msgID = ZDOMan.GetSessionID() + ++nextMessage,
-            m_senderPeerID = ZDOMan.GetSessionID(),
-            m_targetPeerID = targetPeerID,
-            m_targetZDO = targetZDO,
-            m_methodHash = method.GetStableHashCode()
-        };
         ZNetView.Remember(method);
-        data.m_parameters.WriteArguments(parameters);
-        data.m_parameters = new ZPackage(data.m_parameters.GetArray());
-        Receive(data);
+        ZPackage arguments = new ZPackage();
+        arguments.WriteArguments(parameters);
+        return new RoutedRPCData
+        {
+            m_msgID = id,
+            m_senderPeerID = sender,
+            m_targetPeerID = target,
+            m_targetZDO = zdo,
+            m_methodHash = method.GetStableHashCode(),
+            m_parameters = new ZPackage(arguments.GetArray())
+        };
     }
 
     void RPC_RoutedRPC(ZRpc rpc, ZPackage package)

@@ -102,32 +102,28 @@ public sealed class PlayerClient
     public void Write(ZDOID id, int key, object value)
     {
         ZDO copy = ZDOMan.instance.GetZDO(id).Clone();
+        SetValue(copy, key, value);
+        Send("ZDOData", ZDOMan.Envelope(copy));
+    }
+
+    /// <summary>Writes a value through the ZDO setter of its type.</summary>
+    public static void SetValue(ZDO zdo, int key, object value)
+    {
         switch (value)
         {
-            case int v: copy.Set(key, v); break;
-            case long v: copy.Set(key, v); break;
-            case float v: copy.Set(key, v); break;
-            case bool v: copy.Set(key, v); break;
-            case Vector3 v: copy.Set(key, v); break;
-            default: copy.Set(key, (string)value); break;
+            case int v: zdo.Set(key, v); break;
+            case long v: zdo.Set(key, v); break;
+            case float v: zdo.Set(key, v); break;
+            case bool v: zdo.Set(key, v); break;
+            case Vector3 v: zdo.Set(key, v); break;
+            default: zdo.Set(key, (string)value); break;
         }
-        Send("ZDOData", ZDOMan.Envelope(copy));
     }
 
     /// <summary>A routed RPC from this player, for an object, to a peer (0: everybody).</summary>
     public void Route(long target, ZDOID id, string method, params object[] parameters)
     {
-        ZRoutedRpc.RoutedRPCData data = new ZRoutedRpc.RoutedRPCData
-        {
-            m_msgID = Uid + ++nextMessage,
-            m_senderPeerID = Uid,
-            m_targetPeerID = target,
-            m_targetZDO = id,
-            m_methodHash = method.GetStableHashCode()
-        };
-        ZNetView.Remember(method);
-        data.m_parameters.WriteArguments(parameters);
-        data.m_parameters = new ZPackage(data.m_parameters.GetArray());
+        ZRoutedRpc.RoutedRPCData data = ZRoutedRpc.Message(Uid + ++nextMessage, Uid, target, id, method, parameters);
         ZPackage package = new ZPackage();
         data.Serialize(package);
         Send("RoutedRPC", package);
