@@ -47,12 +47,12 @@ namespace TooManyLagsDedicatedAddon {
             this.server = server;
         }
 
+        internal static class HandoffState { internal const int Refused = 0, Awaiting = 1, Acquired = 2; }
         /// <summary>
         /// Returns 2 when the server may use the container now, 1 while a reply from the previous
         /// owner is awaited, and 0 when it must wait or refuse. Non-public containers and broken
         /// identities drop any tracked request.
         /// </summary>
-        internal static class HandoffState { internal const int Refused = 0, Awaiting = 1, Acquired = 2; }
         internal int Acquire(ZDO data, ZNetView view, Container container) {
             if (server == 0L || !Identity(data, view, container) ||
                 container.m_privacy !=
