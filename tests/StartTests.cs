@@ -1,4 +1,5 @@
-// The start: the config file, the missing fork, the first hand-off, the status reports and a fault.
+// The start: the config file, the missing fork, the status reports and a fault (the first hand-off
+// to a player beside a door is GridJobTests' first step).
 using System;
 using System.IO;
 using System.Linq;
@@ -49,14 +50,6 @@ namespace Tests
             host.Run("spawn door wood_door 2 2", "join 1 0 0", "wait 2");
             Assert.Equal(1, host.Count(Stopped + " System.NotSupportedException: Dedicated Simulation is absent."));
             Assert.Equal(host.Server.Server, host.Owner("door"));
-        }
-
-        [Fact]
-        public void PlayerBesideADoorGetsIt()
-        {
-            using Host host = new Host();
-            host.Run("spawn door wood_door 2 2", "join 1 0 0", "wait 1");
-            Assert.Equal(1, host.Owner("door"));
         }
 
         [Fact]
