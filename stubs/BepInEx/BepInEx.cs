@@ -115,7 +115,6 @@ namespace BepInEx.Logging
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public void LogInfo(object data) => Log("Info", data);
         public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
         void Log(string level, object data) => Console.WriteLine("[" + level + ": " + SourceName + "] " + data);
     }
 }

@@ -13,7 +13,6 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
-        public static Vector3 forward => new Vector3(0f, 0f, 1f);
         public float magnitude => (float)Math.Sqrt(x * x + y * y + z * z);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -229,7 +228,6 @@ namespace UnityEngine
             set => localRotation = parentTransform == null ? value : Quaternion.Inverse(parentTransform.rotation) * value;
         }
 
-        public Vector3 forward => rotation * Vector3.forward;
         public Vector3 TransformPoint(Vector3 point) => position + rotation * point;
         public Vector3 InverseTransformPoint(Vector3 point) => Quaternion.Inverse(rotation) * (point - position);
     }

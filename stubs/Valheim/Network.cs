@@ -457,7 +457,6 @@ public sealed class ZRpc
     public Action<string, ZPackage> Remote;
 
     public ZRpc(ISocket socket) { this.socket = socket; }
-    public ISocket GetSocket() => socket;
     public bool IsConnected() => socket.IsConnected();
 
     public void Register<T>(string method, Action<ZRpc, T> handler) =>
