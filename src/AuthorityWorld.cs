@@ -121,7 +121,11 @@ namespace TooManyLagsDedicatedAddon
                 // A node removed or dismissed by an earlier offer of this pass is skipped.
                 if (!offered.Remove(node) || node.Removed || !Bucketed(node)) continue;
                 Attempts++;
-                if (node.Apply(Grid.Owner(node.Cell)) == ApplyResult.Pending) Enqueue(node);
+                long target = Grid.Owner(node.Cell);
+                // A node offered another owner, or whose owner changed behind the world, no longer
+                // holds the owner it was managed for until an offer settles it again.
+                if (target != node.ManagedOwner || node.CurrentOwner != node.ManagedOwner) node.Managed = false;
+                if (node.Apply(target) == ApplyResult.Pending) Enqueue(node);
             }
             offering.Clear();
             offered.Clear();

@@ -629,7 +629,7 @@ namespace TooManyLagsDedicatedAddon
         /// <summary>
         /// A waiting ship in a shared server cell is re-offered on every ship timer tick.
         /// </summary>
-        internal bool ShipTimer(ZDO data){Node node;if(!FindShip(data,out node))return false;HashSet<Node> set;if(node.InGrid&&world.Grid.Owner(node.Cell)==server&&world.Grid.Participants(node.Cell)>1&&waiting.TryGetValue(node.Cell,out set)&&set.Contains(node))world.Received(node,Time.unscaledTime);return true;}
+        internal bool ShipTimer(ZDO data){Node node;if(!FindShip(data,out node))return false;HashSet<Node> set;if(!node.Managed&&node.InGrid&&world.Grid.Owner(node.Cell)==server&&world.Grid.Participants(node.Cell)>1&&waiting.TryGetValue(node.Cell,out set)&&set.Contains(node))world.Received(node,Time.unscaledTime);return true;}
         internal void ShipRotated(ZDO data){if(ManagesShip(data))PositionChanged(data);Node node;if(mobs.Count!=0&&mobs.TryGetValue(data,out node))MobPoseChanged(node);}
         ApplyResult ApplyShip(Node node,long target,long owner){
             if(!node.Ship||!ShipIdle(node.Data)||!node.View.gameObject.activeInHierarchy||!Available(target,node.Data.GetPosition())){Wait(node);return ApplyResult.Dropped;}
