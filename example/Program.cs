@@ -19,7 +19,7 @@ namespace Example
                 if (line.Trim().Length == 0 || line.TrimStart().StartsWith("#")) continue;
                 Console.WriteLine("> " + line.Trim());
                 try { host.Run(line.Trim()); }
-                catch (Exception error) when (error is ArgumentException or FormatException or IndexOutOfRangeException or System.Collections.Generic.KeyNotFoundException)
+                catch (Exception error)
                 {
                     Console.WriteLine("error: " + error.Message);
                 }
