@@ -29,6 +29,11 @@ namespace Tests
             Assert.Equal(2, host.Owner("grey"));
             host.Run("set grey alert bool false", "wait 0.3");
             Assert.Equal(host.Server.Server, host.Owner("grey"));
+
+            // A boss's cone reaches 10 m, a greydwarf's 8 m: placed alike, the faced player 9 m ahead gets only the boss.
+            host.Run("spawn boss Eikthyr 100 0", "join 3 100 9 180", "join 4 100 -4", "spawn far Greydwarf 200 0", "join 5 200 9 180", "join 6 200 -4", "wait 2");
+            Assert.Equal(3, host.Owner("boss"));
+            Assert.Equal(host.Server.Server, host.Owner("far"));
         }
 
         static GameObject Weapon(System.Action<Shared> setup)

@@ -59,6 +59,7 @@ public static class Prefabs
         ["Boar"] = () => { GameObject boar = Monster("Boar", 8f); boar.AddComponent<Tameable>(); return boar; },
         ["Lox"] = () => { GameObject lox = Monster("Lox", 3f); lox.AddComponent<Tameable>(); lox.AddComponent<Sadle>(); return lox; },
         ["Greydwarf"] = () => Monster("Greydwarf", 2.5f),
+        ["Eikthyr"] = () => { GameObject boss = Monster("Eikthyr", 5f); boss.GetComponent<Humanoid>().m_boss = true; return boss; },
         ["Wood"] = () => { GameObject wood = Root("Wood"); wood.AddComponent<Rigidbody>(); wood.AddComponent<ZSyncTransform>(); wood.AddComponent<ItemDrop>(); return wood; },
         ["Fish1"] = () => { GameObject fish = Root("Fish1"); fish.AddComponent<Rigidbody>(); fish.AddComponent<ZSyncTransform>(); fish.AddComponent<Fish>(); return fish; },
     };
