@@ -170,7 +170,7 @@ namespace TooManyLagsDedicatedAddon {
       if (root.GetComponent<Rigidbody>()) return Groups.None;
       // Smelters, cooking stations, shield generators and map tables may carry a Switch. The loop
       // below skips Switches only for these.
-      Groups pureContainer = root.GetComponent<Smelter>() || root.GetComponent<CookingStation>() || root.GetComponent<ShieldGenerator>() ? Groups.Containers : root.GetComponent<MapTable>() ? Groups.MapTables : Groups.None;
+      Groups pureContainer = root.GetComponent<Smelter>() || root.GetComponent<CookingStation>() || root.GetComponent<ShieldGenerator>() ? Groups.RefillStations : root.GetComponent<MapTable>() ? Groups.MapTables : Groups.None;
       Groups result = pureContainer;
       foreach (MonoBehaviour behaviour in root.GetComponentsInChildren<MonoBehaviour>(true)) {
         if (!behaviour || !(behaviour is Interactable) || behaviour.GetComponentInParent<ZNetView>(true)!=view) continue;
@@ -190,9 +190,7 @@ namespace TooManyLagsDedicatedAddon {
         else if (type==typeof(Switch) && pureContainer!=Groups.None) continue;
         else return Groups.None;
       }
-      // A container may not share an object with any other group. Pure container prefabs such as
-      // smelters or cooking stations pass this check only if every interactable maps to Containers
-      // alone.
+      // A container may not share an object with any other group.
       if ((result & Groups.Containers) != 0 && result != Groups.Containers) return Groups.None;
       WearNTear wear = root.GetComponent<WearNTear>();
       // A piece with a static-position WearNTear and no interactable becomes StaticBuildings, not

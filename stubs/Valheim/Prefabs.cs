@@ -23,6 +23,8 @@ public static class Prefabs
         ["fire_pit"] = () => Piece<Fireplace>("fire_pit"),
         ["fire_eternal"] = () => { GameObject fire = Piece<Fireplace>("fire_eternal"); fire.GetComponent<Fireplace>().m_infiniteFuel = true; return fire; },
         ["piece_turret"] = () => Piece<Turret>("piece_turret"),
+        ["smelter"] = () => { GameObject smelter = Piece<Smelter>("smelter"); Child<Switch>(smelter, "add_ore", new Vector3(0f, 1f, 1f)); Child<Switch>(smelter, "add_fuel", new Vector3(1f, 1f, 0f)); return smelter; },
+        ["piece_cookingstation"] = () => { GameObject station = Piece<CookingStation>("piece_cookingstation"); station.GetComponent<CookingStation>().m_slots = new[] { station.transform, station.transform }; return station; },
         ["piece_chest_wood"] = () => Piece<Container>("piece_chest_wood"),
         ["piece_chest_private"] = () => { GameObject chest = Piece<Container>("piece_chest_private"); chest.GetComponent<Container>().m_privacy = Container.PrivacySetting.Private; return chest; },
         ["piece_chest_lever"] = () => { GameObject chest = Piece<Container>("piece_chest_lever"); Child<Switch>(chest, "lever", new Vector3(0f, 1f, 0f)); return chest; },
