@@ -43,7 +43,7 @@ namespace TooManyLagsDedicatedAddon
             /// </summary>
             internal long Uids;
             internal int Count;
-            internal int FastCount;
+            internal int InnerCount;
             internal int ForwardCount;
             internal int ImmediateCount;
             internal bool Shared;
@@ -154,10 +154,9 @@ namespace TooManyLagsDedicatedAddon
                         // For heading 1 (dx 1, dz 1), the offset (1,1) gives ahead 2 and side 0.
                         int ahead = right * dx[heading] + forwardCell * dz[heading];
                         int side = (-right) * dz[heading] + forwardCell * dx[heading];
-                        // Despite the name, this is true for the diagonal headings, where both
-                        // components are non-zero.
-                        bool cardinal = dx[heading] != 0 && dz[heading] != 0;
-                        bool immediateCell = forward && (cardinal
+                        // A diagonal heading has both components non-zero.
+                        bool diagonal = dx[heading] != 0 && dz[heading] != 0;
+                        bool immediateCell = forward && (diagonal
                             ? (right == 2 * dx[heading] && (forwardCell == dz[heading] || forwardCell == 2 * dz[heading]))
                                 || (right == dx[heading] && forwardCell == 2 * dz[heading])
                             : ahead == 2 && Math.Abs(side) <= 1);
@@ -271,7 +270,7 @@ namespace TooManyLagsDedicatedAddon
             }
             // If a slot has no Forward cells, its promoted copy shares the same arrays. These are
             // only read, so sharing them is fine.
-            for (int slot = 0; slot < 8 * 7; slot++)
+            for (int slot = 0; slot < CoverageCount; slot++)
             {
                 bool hasForward = false;
                 foreach (Offset offset in footprints[slot])
@@ -284,8 +283,8 @@ namespace TooManyLagsDedicatedAddon
                 }
                 if (!hasForward)
                 {
-                    footprints[slot + 8 * 7] = footprints[slot];
-                    maskTypes[slot + 8 * 7] = maskTypes[slot];
+                    footprints[slot + CoverageCount] = footprints[slot];
+                    maskTypes[slot + CoverageCount] = maskTypes[slot];
                     continue;
                 }
                 Offset[] promoted = new Offset[footprints[slot].Length];
@@ -300,8 +299,8 @@ namespace TooManyLagsDedicatedAddon
                     promoted[index] = offset;
                     types.Add(offset.Cell, offset.Tier);
                 }
-                footprints[slot + 8 * 7] = promoted;
-                maskTypes[slot + 8 * 7] = types;
+                footprints[slot + CoverageCount] = promoted;
+                maskTypes[slot + CoverageCount] = types;
             }
             // Large footprints are built for 4 quarter-turns. Odd groups add the diagonal variant,
             // which rotates x,z to z,-x and fills corner (2,2).
@@ -452,7 +451,7 @@ namespace TooManyLagsDedicatedAddon
         {
             if (!policies.TryGetValue(cell, out Policy policy) || policy.Count == 0) return 3;
             if (!directional) return 2;
-            return policy.FastCount != 0 || policy.ImmediateCount != 0 ? 0
+            return policy.InnerCount != 0 || policy.ImmediateCount != 0 ? 0
                 : policy.ForwardCount != 0 ? 1 : 2;
         }
         /// <summary>
@@ -466,12 +465,12 @@ namespace TooManyLagsDedicatedAddon
             if (policy.ForwardCount != 0)
             {
                 float forwardWait = forwardDelay;
-                if (policy.FastCount != 0) forwardWait = Math.Min(forwardWait, innerDelay);
-                if (policy.Count > policy.FastCount + policy.ForwardCount) forwardWait = Math.Min(forwardWait, outerDelay);
+                if (policy.InnerCount != 0) forwardWait = Math.Min(forwardWait, innerDelay);
+                if (policy.Count > policy.InnerCount + policy.ForwardCount) forwardWait = Math.Min(forwardWait, outerDelay);
                 return forwardWait;
             }
-            return policy.FastCount == 0 ? outerDelay
-                : policy.FastCount != policy.Count ? Math.Min(innerDelay, outerDelay) : innerDelay;
+            return policy.InnerCount == 0 ? outerDelay
+                : policy.InnerCount != policy.Count ? Math.Min(innerDelay, outerDelay) : innerDelay;
         }
         internal float Wait(Cell cell)
         {
@@ -539,7 +538,7 @@ namespace TooManyLagsDedicatedAddon
             // XOR both adds and removes the uid, so the Uids value stays correct across join/leave
             // pairs.
             policy.Uids ^= uid;
-            if (tier == FieldTier.Inner) policy.FastCount += add ? 1 : -1;
+            if (tier == FieldTier.Inner) policy.InnerCount += add ? 1 : -1;
             else if (tier == FieldTier.Forward) policy.ForwardCount += add ? 1 : -1;
             else if (tier == FieldTier.ImmediateForward) policy.ImmediateCount += add ? 1 : -1;
             if (add)
@@ -553,7 +552,7 @@ namespace TooManyLagsDedicatedAddon
                 }
                 // A different peer arriving clears any memory of the cell, so the remembered owner
                 // cannot skip the wait.
-                if (remembered.Count != 0 && remembered.TryGetValue(cell, out long rememberedUid) && rememberedUid != uid) this.remembered.Remove(cell);
+                if (remembered.Count != 0 && remembered.TryGetValue(cell, out long rememberedUid) && rememberedUid != uid) remembered.Remove(cell);
             }
             else if (policy.First.Uid == uid)
             {
@@ -589,10 +588,10 @@ namespace TooManyLagsDedicatedAddon
         {
             Policy policy = policies[cell];
             NeighborReads += 2;
-            if (before == FieldTier.Inner) policy.FastCount--;
+            if (before == FieldTier.Inner) policy.InnerCount--;
             else if (before == FieldTier.Forward) policy.ForwardCount--;
             else if (before == FieldTier.ImmediateForward) policy.ImmediateCount--;
-            if (after == FieldTier.Inner) policy.FastCount++;
+            if (after == FieldTier.Inner) policy.InnerCount++;
             else if (after == FieldTier.Forward) policy.ForwardCount++;
             else if (after == FieldTier.ImmediateForward) policy.ImmediateCount++;
             if (policy.First.Uid == uid) policy.First.Tier = after;
@@ -657,7 +656,7 @@ namespace TooManyLagsDedicatedAddon
                 && reusable.Count < 1024)
             {
                 policy.Candidate = policy.Owner = policy.Uids = 0L;
-                policy.Count = policy.FastCount = policy.ForwardCount = policy.ImmediateCount = 0;
+                policy.Count = policy.InnerCount = policy.ForwardCount = policy.ImmediateCount = 0;
                 policy.Since = policy.Wait = policy.Deadline = policy.OverlapUntil = 0f;
                 policy.Shared = false;
                 policy.First = default(Request);
