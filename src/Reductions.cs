@@ -170,8 +170,8 @@ namespace TooManyLagsDedicatedAddon {
       if (root.GetComponent<Rigidbody>()) return Groups.None;
       // Smelters, cooking stations, shield generators and map tables may carry a Switch. The loop
       // below skips Switches only for these.
-      Groups pureContainer = root.GetComponent<Smelter>() || root.GetComponent<CookingStation>() || root.GetComponent<ShieldGenerator>() ? Groups.RefillStations : root.GetComponent<MapTable>() ? Groups.MapTables : Groups.None;
-      Groups result = pureContainer;
+      Groups switchGroup = root.GetComponent<Smelter>() || root.GetComponent<CookingStation>() || root.GetComponent<ShieldGenerator>() ? Groups.RefillStations : root.GetComponent<MapTable>() ? Groups.MapTables : Groups.None;
+      Groups result = switchGroup;
       foreach (MonoBehaviour behaviour in root.GetComponentsInChildren<MonoBehaviour>(true)) {
         if (!behaviour || !(behaviour is Interactable) || behaviour.GetComponentInParent<ZNetView>(true)!=view) continue;
         Type type = behaviour.GetType();
@@ -187,7 +187,7 @@ namespace TooManyLagsDedicatedAddon {
         else if (type==typeof(Fireplace) || type==typeof(CookingStation) || type==typeof(ShieldGenerator) || type==typeof(Turret)) result |= Groups.RefillStations;
         else if (type==typeof(ArcheryTarget)) result |= Groups.ArcheryTargets;
         else if (type==typeof(Teleport) || type==typeof(Vegvisir) || type==typeof(RuneStone) || type==typeof(WayStone) || type==typeof(Ladder)) result |= Groups.LocalMarkers;
-        else if (type==typeof(Switch) && pureContainer!=Groups.None) continue;
+        else if (type==typeof(Switch) && switchGroup!=Groups.None) continue;
         else return Groups.None;
       }
       // A container may not share an object with any other group.
