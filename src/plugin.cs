@@ -49,16 +49,16 @@ namespace TooManyLagsDedicatedAddon {
 
         internal static class HandoffState { internal const int Refused = 0, Awaiting = 1, Acquired = 2; }
         /// <summary>
-        /// Returns 2 when the server may use the container now, 1 while a reply from the previous
-        /// owner is awaited, and 0 when it must wait or refuse. Non-public containers and broken
-        /// identities drop any tracked request.
+        /// Returns Acquired when the server may use the container now, Awaiting while a reply from
+        /// the previous owner is awaited, and Refused when it must wait or refuse. Non-public
+        /// containers and broken identities drop any tracked request.
         /// </summary>
         internal int Acquire(ZDO data, ZNetView view, Container container) {
             if (server == 0L || !Identity(data, view, container) ||
                 container.m_privacy !=
                 Container.PrivacySetting.Public) {
                 Forget(data);
-                return 0;
+                return HandoffState.Refused;
             }
             float now = Time.unscaledTime;
             Request request;
@@ -75,32 +75,32 @@ namespace TooManyLagsDedicatedAddon {
                     // Mid-switch, the owner and revision disagree with each other, so no new
                     // request is sent and the stage is not judged yet.
                     if (Transitioning(request)) {
-                        return request.Awaiting ? 1 : 0;
+                        return request.Awaiting ? HandoffState.Awaiting : HandoffState.Refused;
                     }
                     if (Committed(request)) {
-                        if (request.Granted) return 2;
-                        if (request.Awaiting) return 1;
+                        if (request.Granted) return HandoffState.Acquired;
+                        if (request.Awaiting) return HandoffState.Awaiting;
                         // The server already owns the ZDO but no grant was recorded. While someone
                         // still has the container open, access is refused. Once it is free, the
                         // entry is dropped and access is allowed.
-                        if (container.IsInUse()) return 0;
+                        if (container.IsInUse()) return HandoffState.Refused;
                         requests.Remove(data.m_uid);
-                        return 2;
+                        return HandoffState.Acquired;
                     }
-                    if (request.Awaiting) return 1;
-                    if (request.Granted) return 0;
+                    if (request.Awaiting) return HandoffState.Awaiting;
+                    if (request.Granted) return HandoffState.Refused;
                     // After a denial or timeout, resending waits until RetryAt so the owner is not
                     // flooded every tick.
-                    if (now < request.RetryAt) return 0;
+                    if (now < request.RetryAt) return HandoffState.Refused;
                     Send(request, now);
-                    return request.Awaiting ? 1 : 0;
+                    return request.Awaiting ? HandoffState.Awaiting : HandoffState.Refused;
                 }
             }
 
             long owner = data.GetOwner();
-            if (owner == server) return 2;
+            if (owner == server) return HandoffState.Acquired;
             // A revision of ushort.MaxValue is refused because CommittedRevision would wrap to 0.
-            if (owner == 0L || data.OwnerRevision == ushort.MaxValue) return 0;
+            if (owner == 0L || data.OwnerRevision == ushort.MaxValue) return HandoffState.Refused;
             request = new Request {
                 Data = data,
                 View = view,
@@ -111,7 +111,7 @@ namespace TooManyLagsDedicatedAddon {
             };
             requests.Add(data.m_uid, request);
             Send(request, now);
-            return request.Awaiting ? 1 : 0;
+            return request.Awaiting ? HandoffState.Awaiting : HandoffState.Refused;
         }
 
         /// <summary>
@@ -126,7 +126,7 @@ namespace TooManyLagsDedicatedAddon {
             sending = true;
             try {
                 request.View.InvokeRPC(request.Source, "RPC_RequestOpen",
-                    (long)0);
+                    0L);
             } catch {
                 request.Awaiting = false;
                 request.RetryAt = now + RetryDelaySeconds;

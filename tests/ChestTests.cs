@@ -38,14 +38,14 @@ namespace Tests
             using (host)
             {
                 host.Run("set chest inUse int 1");
-                Assert.Equal(1, handoff.Acquire(zdo, view, chest));
+                Assert.Equal(NativeInventoryHandoff.HandoffState.Awaiting, handoff.Acquire(zdo, view, chest));
                 Assert.False(handoff.Response(chest, 2, false));
                 Assert.True(handoff.Pending(zdo));
                 Assert.True(handoff.Response(chest, 1, false));
                 host.Run("wait 1.9");
-                Assert.Equal(0, handoff.Acquire(zdo, view, chest));
+                Assert.Equal(NativeInventoryHandoff.HandoffState.Refused, handoff.Acquire(zdo, view, chest));
                 host.Run("wait .2");
-                Assert.Equal(1, handoff.Acquire(zdo, view, chest));
+                Assert.Equal(NativeInventoryHandoff.HandoffState.Awaiting, handoff.Acquire(zdo, view, chest));
                 Assert.Equal(2, host.Count("client 1 <- RPC_RequestOpen"));
                 host.Run("wait 4.9");
                 Assert.True(handoff.Pending(zdo));
@@ -60,16 +60,16 @@ namespace Tests
             var (host, handoff, zdo, view, chest) = Setup();
             using (host)
             {
-                Assert.Equal(1, handoff.Acquire(zdo, view, chest));
+                Assert.Equal(NativeInventoryHandoff.HandoffState.Awaiting, handoff.Acquire(zdo, view, chest));
                 Assert.Equal(Server, zdo.GetOwner());
                 host.Run("wait 5.1", "set chest inUse int 1");
                 Assert.False(handoff.Pending(zdo));
-                Assert.Equal(0, handoff.Acquire(zdo, view, chest));
+                Assert.Equal(NativeInventoryHandoff.HandoffState.Refused, handoff.Acquire(zdo, view, chest));
                 Assert.False(handoff.Response(chest, 1, true));
-                Assert.Equal(2, handoff.Acquire(zdo, view, chest));
+                Assert.Equal(NativeInventoryHandoff.HandoffState.Acquired, handoff.Acquire(zdo, view, chest));
                 zdo.SetOwner(1);
                 Assert.False(handoff.Received(zdo));
-                Assert.Equal(1, handoff.Acquire(zdo, view, chest));
+                Assert.Equal(NativeInventoryHandoff.HandoffState.Awaiting, handoff.Acquire(zdo, view, chest));
                 Assert.Equal(2, host.Count("client 1 <- RPC_RequestOpen"));
             }
         }
