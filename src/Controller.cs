@@ -445,7 +445,7 @@ namespace TooManyLagsDedicatedAddon
                 if(count>=forecastColliders.Length)return true; // Never enumerate a truncated physics buffer.
                 for(int i=0;i<count;i++){Collider value=forecastColliders[i];if(!value)continue;StaticTarget target=value.GetComponentInParent<StaticTarget>(true);if(!target||!forecastBuildings.Add(target))continue;
                     if(!target.IsPriorityTarget()&&!target.IsRandomTarget())continue;Vector3 point=target.FindClosestPoint(origin),center=target.GetCenter();if(!Finite(point)||!Finite(center))return true;
-                    for(int i2=0;i2<forecast.Abilities.Count;i2++){MobForecastProfile.Ability ability=forecast.Abilities[i2];if(!ability.Enemy||(node.Mob.Cooldowns!=null&&now<node.Mob.Cooldowns[i2]))continue;float x=point.x-origin.x,y=point.y-origin.y,z=point.z-origin.z;if(x*x+y*y+z*z<=ability.Range*ability.Range&&FacingBuilding(ability,origin,forward,center))return true;}
+                    for(int index=0;index<forecast.Abilities.Count;index++){MobForecastProfile.Ability ability=forecast.Abilities[index];if(!ability.Enemy||(node.Mob.Cooldowns!=null&&now<node.Mob.Cooldowns[index]))continue;float x=point.x-origin.x,y=point.y-origin.y,z=point.z-origin.z;if(x*x+y*y+z*z<=ability.Range*ability.Range&&FacingBuilding(ability,origin,forward,center))return true;}
                 }return false;
             }catch(NullReferenceException){return true;}
             finally{if(forecastColliders!=null)Array.Clear(forecastColliders,0,Math.Min(count,forecastColliders.Length));forecastCharacters.Clear();forecastBuildings.Clear();}
@@ -546,7 +546,7 @@ namespace TooManyLagsDedicatedAddon
             if(mob.Armed&&!mob.SawAttack&&now-mob.TriggerAt<.5f)return false;
             // An armed or combat mob is held without retries until the state changes. After 0.1 s
             // without combat or looping, the arm is dropped.
-            if(mob.Armed&&(mob.Looping||!mob.SawAttack)||(!mob.Armed&&combat!=false&&!mob.IdleHandoffObserved)){if(combat||mob.Looping||now-mob.TriggerAt<.1f){retry=false;return false;}mob.Armed=false;}
+            if(mob.Armed&&(mob.Looping||!mob.SawAttack)||(!mob.Armed&&combat&&!mob.IdleHandoffObserved)){if(combat||mob.Looping||now-mob.TriggerAt<.1f){retry=false;return false;}mob.Armed=false;}
             // Idleness needs a settle time: 0.02 s after an observed attack, otherwise 0.1 s.
             if(float.IsPositiveInfinity(mob.IdleAt)){mob.IdleAt=now;return false;}return now-mob.IdleAt>=(mob.SawAttack?.02f:.1f);}
         ApplyResult ApplyMob(Node node,long field,long owner){MobState mob=node.Mob;if(mob==null||!mob.Actor||!mob.Ai||mob.Actor.GetFaction()==Character.Faction.Players||node.Data.GetFloat(ZDOVars.s_health,1f)<=0f||State(node)!=1){CancelMob(node);Wait(node);return ApplyResult.Dropped;}
