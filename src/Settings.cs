@@ -37,7 +37,7 @@ sealed class Settings
 	/// Binding order matters only where one value corrects another: the pattern fix-up below must
 	/// run after both CellSize and Pattern are read.
 	/// </summary>
-	internal Settings(BepInEx.Configuration.ConfigFile config)
+	internal Settings(ConfigFile config)
 	{
 		Enabled=config.Bind("00 - General","Enabled",true,"Server only. Restart required. Enable this experimental addon; Dedicated Simulation must be active. Public chests, boats and idle carts use guarded grid ownership and native inventory opening. Editing and unsupported custom actions stay native.").Value;
 		StaticGrid=config.Bind("00 - Simulation Settings","UseGridForStaticBuildings",false,"Server only. Restart required. False keeps enabled eligible static building pieces on the server. True lets the normal grid share them with nearby players. Server-owned buildings can increase server CPU load. Does not add PUP collision support.").Value;
@@ -93,5 +93,5 @@ sealed class Settings
 	/// Shared binder for the delay entries so they all land in section 02 with the same prefix text
 	/// and range.
 	/// </summary>
-	static float Delay(BepInEx.Configuration.ConfigFile config,string key,float value,string description)=>config.Bind("02 - Direction and Delays",key,value,new ConfigDescription("Server only. Restart required. Seconds; 0 allowed. "+description,new AcceptableValueRange<float>(0,30))).Value;
+	static float Delay(ConfigFile config,string key,float value,string description)=>config.Bind("02 - Direction and Delays",key,value,new ConfigDescription("Server only. Restart required. Seconds; 0 allowed. "+description,new AcceptableValueRange<float>(0,30))).Value;
 }
