@@ -114,7 +114,7 @@ internal struct GridPeer
     /// <summary>Which way the peer is facing. NaN where none is claimed.</summary>
     internal float Yaw;
     /// <summary>
-    /// How far past its own cell the peer is covered, in cells; -1 when not set.
+    /// The footprint slot the grid uses instead of the one the yaw gives; -1 when not set.
     /// </summary>
     internal int Coverage;
     /// <summary>Marks a fast-forward peer.</summary>
