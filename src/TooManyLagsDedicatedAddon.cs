@@ -11,14 +11,14 @@ namespace TooManyLagsDedicatedAddon
     {
         internal static void Install(Harmony harmony, Assembly backend)
         {
-            Type mediator = backend.GetType("Valheim_Serverside.Features.Core", true);
-            MethodInfo forecast = AccessTools.Method(mediator.GetNestedType("Ship_UpdateOwner_Patch"), "Prefix");
-            MethodInfo rpc = AccessTools.Method(mediator.GetNestedType("ZRoutedRpc_RouteRPC_Patch"), "Prefix");
+            Type core = backend.GetType("Valheim_Serverside.Features.Core", true);
+            MethodInfo updateOwner = AccessTools.Method(core.GetNestedType("Ship_UpdateOwner_Patch"), "Prefix");
+            MethodInfo rpc = AccessTools.Method(core.GetNestedType("ZRoutedRpc_RouteRPC_Patch"), "Prefix");
             // The signature checks guard the by-ref Ship argument Timer takes as __0 and the
             // single RoutedRPCData argument of the route prefix; any drift throws instead of
             // patching blind.
-            if (forecast == null || forecast.ReturnType != typeof(bool) ||
-                forecast.GetParameters().Length != 1 || forecast.GetParameters()[0].ParameterType != typeof(Ship).MakeByRefType() ||
+            if (updateOwner == null || updateOwner.ReturnType != typeof(bool) ||
+                updateOwner.GetParameters().Length != 1 || updateOwner.GetParameters()[0].ParameterType != typeof(Ship).MakeByRefType() ||
                 rpc == null || rpc.ReturnType != typeof(void) ||
                 rpc.GetParameters().Length != 1 || rpc.GetParameters()[0].ParameterType != typeof(ZRoutedRpc.RoutedRPCData))
             {
@@ -26,7 +26,7 @@ namespace TooManyLagsDedicatedAddon
             }
             // Both hooks must already be registered as prefixes on the game methods, or rewriting
             // them would have no effect.
-            if (!Installed(AccessTools.Method(typeof(Ship), "UpdateOwner"), forecast) ||
+            if (!Installed(AccessTools.Method(typeof(Ship), "UpdateOwner"), updateOwner) ||
                 !Installed(AccessTools.Method(typeof(ZRoutedRpc), "RouteRPC"), rpc))
                 throw new NotSupportedException("Dedicated Simulation ship ownership patches are not active.");
             ShipOwnership.Validate();
@@ -35,7 +35,7 @@ namespace TooManyLagsDedicatedAddon
             RewriteReply(PatchProcessor.GetOriginalInstructions(rpc));
             // Prefixing the other plug-in's prefix: when Timer returns false, that prefix is
             // skipped and the forced false result makes Harmony skip Ship.UpdateOwner too.
-            harmony.Patch(forecast, prefix: new HarmonyMethod(typeof(ForkShipOwnership), "Timer"));
+            harmony.Patch(updateOwner, prefix: new HarmonyMethod(typeof(ForkShipOwnership), "Timer"));
             harmony.Patch(rpc, transpiler: new HarmonyMethod(typeof(ForkShipOwnership), nameof(RewriteReply)));
         }
         private static bool Installed(MethodInfo original, MethodInfo method)
